@@ -1,0 +1,1 @@
+// script de la acción page (DepFilesJs)

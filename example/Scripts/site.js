@@ -1,0 +1,1 @@
+// script local de la página

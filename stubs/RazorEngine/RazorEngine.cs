@@ -79,7 +79,6 @@ namespace RazorEngine.Compilation
     public class TypeContext
     {
         public string ClassName { get; set; }
-        public Type TemplateType { get; set; }
     }
 }
 
@@ -238,7 +237,7 @@ namespace RazorEngine.Templating
             if (baseType.IsGenericTypeDefinition)
                 baseName = $"{baseName.Split('`')[0]}<{(modelType == null ? "dynamic" : modelType.FullName)}>";
 
-            var context = new TypeContext { ClassName = "Template" + Guid.NewGuid().ToString("N"), TemplateType = baseType };
+            var context = new TypeContext { ClassName = "Template" + Guid.NewGuid().ToString("N") };
             var host = new RazorEngineHost(new CSharpRazorCodeLanguage())
             {
                 DefaultBaseClass = baseName,

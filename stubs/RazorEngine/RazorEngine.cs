@@ -36,10 +36,10 @@ namespace RazorEngine.Configuration
     {
         public bool AllowMissingPropertiesOnDynamic { get; set; }
         public Language Language { get; set; }
-        public IEncodedStringFactory EncodedStringFactory { get; set; } = new HtmlEncodedStringFactory();
-        public IReferenceResolver ReferenceResolver { get; set; } = new UseCurrentAssembliesReferenceResolver();
+        public IEncodedStringFactory EncodedStringFactory { get; set; }
+        public IReferenceResolver ReferenceResolver { get; set; }
         public bool DisableTempFileLocking { get; set; }
-        public DefaultCachingProvider CachingProvider { get; set; } = new DefaultCachingProvider(t => { });
+        public DefaultCachingProvider CachingProvider { get; set; }
         public Type BaseTemplateType { get; set; } = typeof(HtmlTemplateBase<>);
         public ISet<string> Namespaces { get; set; } = new HashSet<string> { "System", "System.Collections.Generic", "System.Linq" };
         public bool Debug { get; set; }

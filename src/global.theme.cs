@@ -89,7 +89,7 @@ namespace domain.theme
             else
             {
                 viewEngine = ViewEngines.Engines.FindView(controllerContext, action, null);
-                if (viewEngine == null)
+                if (viewEngine == null || viewEngine.View == null)
                     throw new Exception("No PartialView assigned in route");
 
                 return viewEngine.View;
@@ -257,7 +257,7 @@ namespace domain.theme
                 }
             }
 
-            return HttpUtility.HtmlDecode(doc.DocumentNode.OuterHtml);
+            return doc.DocumentNode.OuterHtml;
         }
 
         private static ResultLayout GetLayoutFromService(string theme = "", string layout = "empty", Dictionary<string, dynamic> viewBag = null, List<string> filesJs = null, List<string> filesCss = null)
@@ -479,14 +479,15 @@ namespace domain.theme
                 // reemplazar las variables de sesión en la vista
                 foreach (string item in controller.HttpContext.Session)
                 {
-                    html = html.Replace("@Session[\"" + item + "\"]", ToRazorLiteral(controller.HttpContext.Session[item]));
+                    html = html.Replace("@Session[\"" + item + "\"]", $"{controller.HttpContext.Session[item]}");
                 }
             }
             catch (Exception ex)
             {
                 throw new Exception(ex.Message, ex);
             }
-            return ConvertHtmlLayout(html, xresult.Html, viewBag);
+            // la vista ya está renderizada: su texto no se compila como Razor
+            return ConvertHtmlLayout(ToRazorLiteral(html), xresult.Html, viewBag);
         }
 
         /// <summary>
@@ -548,17 +549,18 @@ namespace domain.theme
 
                 config.Debug = false;
 
-                Engine.Razor = RazorEngineService.Create(config);
+                using (var razor = RazorEngineService.Create(config))
+                {
+                    var layout = htmlLayout;
+                    var index = "@{Layout = \"_layout\";}" + htmlView;
 
-                var layout = htmlLayout;
-                var index = "@{Layout = \"_layout\";}" + htmlView;
+                    razor.AddTemplate("_layout", layout);
+                    razor.AddTemplate("index", index);
 
-                Engine.Razor.AddTemplate("_layout", layout);
-                Engine.Razor.AddTemplate("index", index);
-
-                Engine.Razor.Compile("index", null);
-                var body = Engine.Razor.Run("index", null, setModel, new DynamicViewBag(viewBag));
-                return body;
+                    razor.Compile("index", null);
+                    var body = razor.Run("index", null, setModel, new DynamicViewBag(viewBag));
+                    return body;
+                }
             }
             catch (Exception ex)
             {

@@ -1,5 +1,7 @@
 using domain.theme;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 public class ConvertHtmlLayoutTests
@@ -26,5 +28,13 @@ public class ConvertHtmlLayoutTests
     {
         Assert.Contains("Encountered end tag \"p\"", Theme.ConvertHtmlLayout("<p>@{ var x = 1;</p>", "@RenderBody()"));
         Assert.Matches("Nope.? does not exist", Theme.ConvertHtmlLayout("<p>@Nope()</p>", "@RenderBody()"));
+    }
+
+    [Fact]
+    public async Task ConcurrentCallsEachMergeTheirOwnLayout()
+    {
+        var html = await Task.WhenAll(Enumerable.Range(0, 4).Select(i => Task.Run(() => Theme.ConvertHtmlLayout($"<p>{i}</p>", $"<b>{i}</b>@RenderBody()"))));
+
+        Assert.Equal(Enumerable.Range(0, 4).Select(i => $"<b>{i}</b><p>{i}</p>"), html);
     }
 }

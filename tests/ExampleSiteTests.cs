@@ -68,6 +68,7 @@ public class ExampleSiteTests : IClassFixture<ExampleSite>
         Assert.Contains("<script src=\"http://127.0.0.1:9002/js/dark/app?token=YWJj\"", html);
         Assert.Matches("href=\"http://127.0.0.1:8080/app/Content/site.css\\?v=\\d{14}\".*href=\"http://127.0.0.1:8080/app/Content/dep.css\\?v=\\d{14}\"", html);
         Assert.Matches("src=\"http://127.0.0.1:8080/app/Scripts/site.js\\?v=\\d{14}\".*src=\"http://127.0.0.1:8080/app/Scripts/dep.js\\?v=\\d{14}\"", html);
+        Assert.Contains("<main><p>Hola @Ana</p>", site.Get("Page?text=Hola%20%40Ana&USER_NAME=Ana"));
     }
 
     [Fact]
@@ -94,5 +95,6 @@ public class ExampleSiteTests : IClassFixture<ExampleSite>
         Assert.Contains("<link href=\"http://127.0.0.1:9002/css\"", html);
         Assert.Contains("<link href=\"http://127.0.0.1:9002/views/panel/panel.css\"", html);
         Assert.Contains("<script type=\"text/javascript\" src=\"http://127.0.0.1:9002/views/panel/panel.js\"></script></body>", html);
+        Assert.Contains("<h2>Ventas &lt; Compras</h2>", site.Get("Remote?view=panel&title=Ventas%20%3C%20Compras&USER_NAME=Ana"));
     }
 }

@@ -16,7 +16,7 @@ namespace Example.Controllers
                 if (Request.QueryString[key] != null)
                     Session[key] = Request.QueryString[key];
             }
-            ViewBag.Title = "Inicio";
+            ViewBag.Title = Request.QueryString["title"] ?? "Inicio";
         }
 
         public ActionResult Page(string text, string theme = "", string layout = "empty")

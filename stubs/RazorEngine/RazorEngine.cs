@@ -23,11 +23,6 @@ namespace RazorEngine
     {
         CSharp
     }
-
-    public static class Engine
-    {
-        public static RazorEngineService Razor { get; set; }
-    }
 }
 
 namespace RazorEngine.Configuration
@@ -218,7 +213,7 @@ namespace RazorEngine.Templating
         public T Model => (T)ModelValue;
     }
 
-    public class RazorEngineService
+    public class RazorEngineService : IDisposable
     {
         private TemplateServiceConfiguration config;
         private readonly Dictionary<string, string> sources = new Dictionary<string, string>();
@@ -287,6 +282,15 @@ namespace RazorEngine.Templating
                 name = template.Layout;
             }
             return body;
+        }
+
+        /// <summary>
+        /// Soltar las plantillas y los tipos compilados que guarda el servicio
+        /// </summary>
+        public void Dispose()
+        {
+            sources.Clear();
+            config.CachingProvider.Types.Clear();
         }
     }
 }

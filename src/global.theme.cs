@@ -81,18 +81,18 @@ namespace domain.theme
 
             // validar si existe una parcial o se renderiza una vista
             var action = requestContext.RouteData.GetRequiredString("action");
-            var viewEngine = ViewEngines.Engines.FindPartialView(controllerContext, action);
-            if (viewEngine != null && viewEngine.View != null)
+            var viewResult = ViewEngines.Engines.FindPartialView(controllerContext, action);
+            if (viewResult != null && viewResult.View != null)
             {
-                return viewEngine.View;
+                return viewResult.View;
             }
             else
             {
-                viewEngine = ViewEngines.Engines.FindView(controllerContext, action, null);
-                if (viewEngine == null || viewEngine.View == null)
+                viewResult = ViewEngines.Engines.FindView(controllerContext, action, null);
+                if (viewResult == null || viewResult.View == null)
                     throw new Exception("No PartialView assigned in route");
 
-                return viewEngine.View;
+                return viewResult.View;
             }
         }
 
@@ -160,7 +160,7 @@ namespace domain.theme
         private static dynamic GetResourceFromService(string path, string domainReferer)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            dynamic dataArray;
+            dynamic data;
             try
             {
                 using (WebClient wc = new WebClient())
@@ -168,14 +168,14 @@ namespace domain.theme
                     wc.Headers.Add("Referer", domainReferer);
 
                     var json = wc.DownloadString(path);
-                    dataArray = JsonConvert.DeserializeObject(json);
+                    data = JsonConvert.DeserializeObject(json);
                 }
             }
             catch (Exception ex)
             {
                 throw new Exception(ex.Message);
             }
-            return dataArray;
+            return data;
         }
 
         private static Dictionary<string, dynamic> GetViewBag(dynamic viewData = null)
@@ -262,7 +262,7 @@ namespace domain.theme
 
         private static ResultLayout GetLayoutFromService(string theme = "", string layout = "empty", Dictionary<string, dynamic> viewBag = null, List<string> filesJs = null, List<string> filesCss = null)
         {
-            ResultLayout xresult;
+            ResultLayout result;
 
             try
             {
@@ -292,22 +292,22 @@ namespace domain.theme
                 }
 
                 var dynData = GetResourceFromService($@"{serviceTheme}/{theme}/{layout}", $"{path}{virtualPath}");
-                string css = dynData.Html;
+                string html = dynData.Html;
                 string urlCss = dynData.UrlCss;
                 string urlJs = dynData.UrlJs;
                 var parameters = "";
 
-                css = css.Replace("{{UrlTheme}}", $@"{dynData.UrlTheme}");
+                html = html.Replace("{{UrlTheme}}", $@"{dynData.UrlTheme}");
 
                 foreach (string item in controller.HttpContext.Session)
                 {
-                    css = css.Replace("@Session[\"" + item + "\"]", ToRazorLiteral(controller.HttpContext.Session[item]));
+                    html = html.Replace("@Session[\"" + item + "\"]", ToRazorLiteral(controller.HttpContext.Session[item]));
                     if (item == "SESSION_ID")
                         parameters = $@"?token={Convert.ToBase64String(Encoding.UTF8.GetBytes(controller.HttpContext.Session[item].ToString()))}";
                 }
 
                 HtmlDocument doc = new HtmlDocument();
-                doc.LoadHtml(css);
+                doc.LoadHtml(html);
 
                 if (theme.Length > 0)
                     theme = $@"/{theme}";
@@ -354,12 +354,12 @@ namespace domain.theme
                     }
                 }
 
-                css = HttpUtility.HtmlDecode(doc.DocumentNode.OuterHtml);
-                css = SetResourcesExternal(css, filesJs, filesCss);
+                html = HttpUtility.HtmlDecode(doc.DocumentNode.OuterHtml);
+                html = SetResourcesExternal(html, filesJs, filesCss);
 
-                xresult = new ResultLayout
+                result = new ResultLayout
                 {
-                    Html = css,
+                    Html = html,
                     Code = dynData.Code,
                     DetailError = dynData.Details,
                     UrlTheme = dynData.UrlTheme,
@@ -369,7 +369,7 @@ namespace domain.theme
             }
             catch (Exception ex)
             {
-                xresult = new ResultLayout()
+                result = new ResultLayout()
                 {
                     Html = ex.Message,
                     Code = 400,
@@ -377,12 +377,12 @@ namespace domain.theme
                 };
             }
 
-            return xresult;
+            return result;
         }
 
         private static ResultView GetViewFromService(string view = "")
         {
-            ResultView xresult;
+            ResultView result;
 
             try
             {
@@ -414,7 +414,7 @@ namespace domain.theme
                     css.Add(item.Value);
                 }
 
-                xresult = new ResultView
+                result = new ResultView
                 {
                     Html = html,
                     DetailError = dynData.Details,
@@ -425,14 +425,14 @@ namespace domain.theme
             }
             catch (Exception ex)
             {
-                xresult = new ResultView()
+                result = new ResultView()
                 {
                     Html = ex.Message,
                     DetailError = ex.StackTrace,
                     Code = 400
                 };
             }
-            return xresult;
+            return result;
         }
 
         /// <summary>
@@ -468,7 +468,7 @@ namespace domain.theme
         public static string GetViewLayoutTemplate(dynamic viewData = null, object model = null, string theme = "", string layout = "empty", List<string> filesJs = null, List<string> filesCss = null)
         {
             var viewBag = GetViewBag(viewData);
-            ResultLayout xresult = GetLayoutFromService(theme, layout, viewBag, filesJs, filesCss);
+            ResultLayout resultLayout = GetLayoutFromService(theme, layout, viewBag, filesJs, filesCss);
 
             string html;
             try
@@ -487,7 +487,7 @@ namespace domain.theme
                 throw new Exception(ex.Message, ex);
             }
             // la vista ya está renderizada: su texto no se compila como Razor
-            return ConvertHtmlLayout(ToRazorLiteral(html), xresult.Html, viewBag);
+            return ConvertHtmlLayout(ToRazorLiteral(html), resultLayout.Html, viewBag);
         }
 
         /// <summary>
@@ -505,18 +505,18 @@ namespace domain.theme
         public static string GetLayoutTemplate(dynamic viewData = null, string theme = "", string layout = "empty", List<string> filesJs = null, List<string> filesCss = null)
         {
             Dictionary<string, dynamic> viewBag = GetViewBag(viewData);
-            ResultLayout xresult = GetLayoutFromService(theme, layout, viewBag, filesJs, filesCss);
+            ResultLayout resultLayout = GetLayoutFromService(theme, layout, viewBag, filesJs, filesCss);
 
-            return ConvertHtmlLayout(string.Empty, xresult.Html, viewBag);
+            return ConvertHtmlLayout(string.Empty, resultLayout.Html, viewBag);
         }
 
         public static string GetLayoutTemplateWithView(dynamic viewData = null, string theme = "", string layout = "empty", string view = "", List<string> filesJs = null, List<string> filesCss = null)
         {
             Dictionary<string, dynamic> viewBag = GetViewBag(viewData);
-            ResultLayout xresult = GetLayoutFromService(theme, layout, viewBag, filesJs, filesCss);
+            ResultLayout resultLayout = GetLayoutFromService(theme, layout, viewBag, filesJs, filesCss);
             ResultView resultView = GetViewFromService(view);
 
-            var _finalHtml = SetResourcesExternal(ConvertHtmlLayout(resultView.Html, xresult.Html, viewBag), resultView.Js, resultView.Css);
+            var _finalHtml = SetResourcesExternal(ConvertHtmlLayout(resultView.Html, resultLayout.Html, viewBag), resultView.Js, resultView.Css);
 
             return _finalHtml;
         }

@@ -46,7 +46,7 @@ namespace domain.theme
             }
             else
             {
-                controller = new EmptyController() as ControllerBase;
+                controller = new EmptyController();
                 // en caso de que no exista un controlador, agregarlo a la ruta dinámica
                 rc.RouteData.Values["controller"] = controllerEmpty;
             }
@@ -211,7 +211,7 @@ namespace domain.theme
                     var source = item.Replace("@", "");
                     var urlsrc = "";
                     if (item.Contains("@"))
-                        urlsrc = $@"{source}";
+                        urlsrc = source;
                     else
                     {
                         var sourcecompleted = Utils.GetUrlPath(HttpContext.Current.Server.MapPath(source));
@@ -240,7 +240,7 @@ namespace domain.theme
                     var urlsrc = "";
                     var source = item.Replace("@", "");
                     if (item.Contains("@"))
-                        urlsrc = $@"{source}";
+                        urlsrc = source;
                     else
                     {
                         var sourcecompleted = Utils.GetUrlPath(HttpContext.Current.Server.MapPath(source));
@@ -267,7 +267,6 @@ namespace domain.theme
             try
             {
                 var controller = GetControllerContext();
-                var strController = controller.RouteData.Values["controller"].ToString().ToLower();
                 var strMethod = controller.RouteData.Values["action"].ToString().ToLower();
                 var path = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
                 var virtualPath = HttpContext.Current.Request.ApplicationPath;
@@ -387,8 +386,6 @@ namespace domain.theme
             try
             {
                 var controller = GetControllerContext();
-                var strController = controller.RouteData.Values["controller"].ToString().ToLower();
-                var strMethod = controller.RouteData.Values["action"].ToString().ToLower();
                 var path = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
                 var virtualPath = HttpContext.Current.Request.ApplicationPath;
                 var serviceTheme = ConfigurationManager.AppSettings["serviceTheme"].ToString();
@@ -516,9 +513,7 @@ namespace domain.theme
             ResultLayout resultLayout = GetLayoutFromService(theme, layout, viewBag, filesJs, filesCss);
             ResultView resultView = GetViewFromService(view);
 
-            var _finalHtml = SetResourcesExternal(ConvertHtmlLayout(resultView.Html, resultLayout.Html, viewBag), resultView.Js, resultView.Css);
-
-            return _finalHtml;
+            return SetResourcesExternal(ConvertHtmlLayout(resultView.Html, resultLayout.Html, viewBag), resultView.Js, resultView.Css);
         }
 
         public static string ConvertHtmlLayout(string htmlView, string htmlLayout, Dictionary<string, dynamic> viewBag = null, bool setNameSpaces = true, Type typeModel = null, object setModel = null)
@@ -551,15 +546,13 @@ namespace domain.theme
 
                 using (var razor = RazorEngineService.Create(config))
                 {
-                    var layout = htmlLayout;
                     var index = "@{Layout = \"_layout\";}" + htmlView;
 
-                    razor.AddTemplate("_layout", layout);
+                    razor.AddTemplate("_layout", htmlLayout);
                     razor.AddTemplate("index", index);
 
                     razor.Compile("index", null);
-                    var body = razor.Run("index", null, setModel, new DynamicViewBag(viewBag));
-                    return body;
+                    return razor.Run("index", null, setModel, new DynamicViewBag(viewBag));
                 }
             }
             catch (Exception ex)
@@ -572,7 +565,7 @@ namespace domain.theme
         {
             public string FindLoaded(IEnumerable<string> refs, string find)
             {
-                return refs.First(r => r.EndsWith($@"{System.IO.Path.DirectorySeparatorChar}{find}"));
+                return refs.First(r => r.EndsWith($@"{Path.DirectorySeparatorChar}{find}"));
             }
             public IEnumerable<CompilerReference> GetReferences(TypeContext context, IEnumerable<CompilerReference> includeAssemblies)
             {

@@ -185,8 +185,6 @@ namespace RazorEngine.Templating
             WriteLiteral(suffix.Item1);
         }
 
-        public RawString Raw(object value) => new RawString($"{value}");
-
         public void DefineSection(string name, Action action) => Sections[name] = action;
 
         public RawString RenderBody() => new RawString(Body);
